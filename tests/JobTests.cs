@@ -34,7 +34,7 @@ namespace UrzadzenieHID.Tests
                 while (!done(lines))
                 {
                     Task<string> line = process.StandardOutput.ReadLineAsync();
-                    if (!line.Wait(TimeSpan.FromSeconds(20) - clock.Elapsed) || line.Result == null)
+                    if (!line.Wait(Math.Max(0, 20000 - (int)clock.ElapsedMilliseconds)) || line.Result == null)
                         break;
                     lines.Add(line.Result);
                 }
