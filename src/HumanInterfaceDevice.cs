@@ -59,8 +59,8 @@ namespace UrzadzenieHID
         }
 
         /// <summary>
-        /// Connect searches again only while myDevice is null, so after a failed open it retries
-        /// the same device without rescanning.
+        /// Connect searches again only while myDevice is null, so a failed open clears it and the
+        /// next call rescans.
         /// </summary>
         public bool Connect()  //Zwraca true -- jesli udalo sie polaczyc; false -- jesli nie udalo sie polaczyc
         {
@@ -73,8 +73,13 @@ namespace UrzadzenieHID
                 return false;
             if (!ProductName.Equals(productNameToCheck))
                 return false;
+            // Releases the stream of an earlier connection before it is replaced.
+            Dispose();
             if (!myDevice.TryOpen(out myDeviceStream))
+            {
+                myDevice = null;
                 return false;
+            }
             return true;
         }
 

@@ -68,6 +68,15 @@ namespace UrzadzenieHID
                     Console.WriteLine();
                     Console.WriteLine();
                 }
+                // A failed read with the receiver gone polls as at the start until it opens again.
+                else if (!hid.IsConnected())
+                {
+                    while (!hid.ReConnect())
+                    {
+                        Console.WriteLine("Błąd przy połączeniu!");
+                        System.Threading.Thread.Sleep(500);
+                    }
+                }
             }
         }
     }

@@ -14,9 +14,10 @@ namespace UrzadzenieHID.Tests
     {
         private const int VID = 0x04d8, PID = 0x55ab;
 
-        // Runs "dotnet <dll>" from the output folder, writes the input lines and reads its output
-        // until done says so or 20 s pass; the process is then killed.
-        private static List<string> Run(string dll, string input, Func<List<string>, bool> done)
+        // Runs "dotnet <dll>" from the output folder, writes the input lines, and the later lines
+        // once the output read so far meets when, and reads its output until done says so or 20 s
+        // pass; the process is then killed.
+        private static List<string> Run(string dll, string input, Func<List<string>, bool> done, string later = null, Func<List<string>, bool> when = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet", dll)
             {
@@ -37,6 +38,12 @@ namespace UrzadzenieHID.Tests
                     if (!line.Wait(Math.Max(0, 20000 - (int)clock.ElapsedMilliseconds)) || line.Result == null)
                         break;
                     lines.Add(line.Result);
+                    if (later != null && when(lines))
+                    {
+                        process.StandardInput.Write(later);
+                        process.StandardInput.Flush();
+                        later = null;
+                    }
                 }
                 process.Kill();
             }
@@ -115,6 +122,9 @@ namespace UrzadzenieHID.Tests
                 Assert.True(hid.Read(out buffer));
                 Assert.Equal(Report(0x01, 0x0C, 0x34), buffer);
             }
+            // The program waits for a receiver that was unplugged and reads from it once it is back.
+            List<string> lines = Run("Receiver.dll", "01 0C 34 12\nodlacz\n", l => l.Contains("Licznik: 4661"), "podlacz\n01 0C 35 12\n", l => l.Contains("Błąd przy połączeniu!"));
+            Assert.Contains("Licznik: 4661", lines);
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the "Przywolywacz" USB radio receiver (Brirazo s. j., VID 0x04d8, PID 0x55ab), which
 // this machine lacks. It plugs in by making a list that holds it HidSharp's DeviceList.Local, so the
 // program's own HumanInterfaceDevice finds and opens it unchanged. Each line on standard input is a
-// report that a remote sent: hex bytes separated by spaces, zero-padded to 64 bytes.
+// report that a remote sent: hex bytes separated by spaces, zero-padded to 64 bytes; the lines
+// "odlacz" and "podlacz" unplug the receiver and plug it in again.
 using HidSharp;
 using System;
 using System.Collections.Concurrent;
@@ -50,6 +51,11 @@ namespace UrzadzenieHID.Stubs
             {
                 if (line.Trim().Length == 0)
                     continue;
+                if (line.Trim() == "odlacz" || line.Trim() == "podlacz")
+                {
+                    PluggedIn = line.Trim() == "podlacz";
+                    continue;
+                }
                 try
                 {
                     byte[] report = new byte[64];
@@ -69,7 +75,7 @@ namespace UrzadzenieHID.Stubs
     public class ReceiverStream : HidStream
     {
         private readonly Receiver receiver;
-        private bool disposed;
+        private bool disposed, lost;
 
         public ReceiverStream(Receiver receiver) : base(receiver)
         {
@@ -107,9 +113,12 @@ namespace UrzadzenieHID.Stubs
 
         private void CheckPlugged()
         {
+            // A stream that once found the receiver unplugged stays dead, as a real handle does.
+            if (!receiver.PluggedIn)
+                lost = true;
             if (disposed)
                 throw new ObjectDisposedException(GetType().Name);
-            if (!receiver.PluggedIn)
+            if (lost)
                 throw new IOException("Odbiornik odłączony.");
         }
     }
