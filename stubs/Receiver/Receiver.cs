@@ -49,11 +49,12 @@ namespace UrzadzenieHID.Stubs
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                if (line.Trim().Length == 0)
+                string trimmed = line.Trim();
+                if (trimmed.Length == 0)
                     continue;
-                if (line.Trim() == "odlacz" || line.Trim() == "podlacz")
+                if (trimmed == "odlacz" || trimmed == "podlacz")
                 {
-                    PluggedIn = line.Trim() == "podlacz";
+                    PluggedIn = trimmed == "podlacz";
                     continue;
                 }
                 try
