@@ -107,10 +107,9 @@ namespace UrzadzenieHID
                 byte[] buffer2 = new byte[buffer.Length + 1];
                 buffer.CopyTo(buffer2, 1);
                 buffer2[0] = 0;
-                buffer = buffer2;
                 // Throws and returns false if Connect never opened a stream, since myDeviceStream
                 // is then null.
-                myDeviceStream.Write(buffer);
+                myDeviceStream.Write(buffer2);
             }
             catch
             {
