@@ -34,8 +34,7 @@ namespace UrzadzenieHID
         public string SerialNumber { get { return serialNumber;} }
 
         /// <summary>
-        /// Default name to match; the three-argument constructor replaces it before the first
-        /// search.
+        /// Default name to match; the three-argument constructor replaces it before the first search.
         /// </summary>
         private string productNameToCheck = "Uniwersalny Konfigurator Radiowy";
         private HidDeviceLoader hidDeviceLoader;

@@ -26,8 +26,7 @@ namespace UrzadzenieHID
                     // Counter is little-endian across bytes 2 and 3; bytes 0x34, 0x12 print 4660.
                     Console.WriteLine("Licznik: " + (buffer[2] | ((buffer[3] << 8) & 0xFF00)));
                     Console.WriteLine("ID (0 1 2 3): " + buffer[6] + " " + buffer[7] + " " + buffer[8] + " " + buffer[9]);
-                    // Top bit of byte 10 is the battery flag and the low seven bits are the key
-                    // code.
+                    // Top bit of byte 10 is the battery flag and the low seven bits are the key code.
                     Console.WriteLine("Stan baterii: " + (buffer[10] >> 7));
                     Console.WriteLine("Klawisz: " + (buffer[10] & 0x7F));
                     Console.WriteLine("Kanal pilota: " + (buffer[9] & 0x03));
@@ -35,8 +34,7 @@ namespace UrzadzenieHID
 
                     buffer[0] = 0x02; //ustawiam da wysyłania
                     buffer[1] = 0x01; //rozmiar bez numeru raportu
-                    // Reply channel is the remote's channel taken from the two low bits of ID byte
-                    // 3.
+                    // Reply channel is the remote's channel taken from the two low bits of ID byte 3.
                     buffer[11] = (byte)(buffer[9] & 0x03);
 
                     // Key code 0x7F is the pairing request that gets a new random ID.
